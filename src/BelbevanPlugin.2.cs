@@ -32,11 +32,19 @@ namespace BriviVan
             harmony = new Harmony("PrefabBaker.patches");
             harmony.PatchAll(typeof(BelbevanPlugin).Assembly);
             BriviVan.Register();
+            RollingPin.Register();
             Logger.LogInfo("PrefabBaker initialized.");
+        }
+        private void Update()
+        {
+            RollingPin.UpdateHighlights();
         }
         private void OnDestroy()
         {
             harmony?.UnpatchSelf();
+            RollingPin.Unregister();
+            SnapSearch.Cleanup();
+            SnapReceiver.Clear();
             if (Instance == this) Instance = null;
         }
     }
