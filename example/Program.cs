@@ -1,7 +1,7 @@
 // The host: plays the game and the loader for BriviVan. It points BepInEx at <game>/BepInEx,
 // builds the world, loads the plug-in through the Chainloader, fires Jotunn's events, restores
 // the saved world, spawns the player, then runs the commands read from standard input with
-// frames after each. Usage: dotnet run --project example -- <game folder>
+// frames after each. Usage: dotnet run --project example -- <game folder> [mod profile folder]
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,7 +26,7 @@ public static class Program
     {
         string game = args.Length > 0 ? args[0] : "game";
         Directory.CreateDirectory(game);
-        Paths.SetGameRoot(game);
+        Paths.SetGameRoot(game, args.Length > 1 ? args[1] : null);
         World.Create(Path.Combine(Paths.GameRootPath, "worlds", "world.zdos"));
         Chainloader.Start(Path.Combine(AppContext.BaseDirectory, "BriviVan.dll"));
         PrefabManager.InvokeOnVanillaPrefabsAvailable();

@@ -468,6 +468,68 @@ namespace BriviVan
         }
     }
 
+    /// <summary>
+    /// The settings that act on Baker-managed originals only: objects the spawner marked with
+    /// OriginalZdoKey, also after they are re-created from their ZDOs.
+    /// </summary>
+    internal static class BelbevanOriginalSettings
+    {
+        internal static bool IsOriginal(Component component)
+        {
+            ZNetView view = component.GetComponentInParent<ZNetView>();
+            return view != null && view.IsValid() && view.GetZDO().GetBool(BelbevanDynamicSpawner.OriginalZdoKey, false);
+        }
+    }
+
+    [HarmonyPatch(typeof(Fireplace), "UpdateFireplace")]
+    internal static class BelbevanEternalFirePatch
+    {
+        private static void Prefix(Fireplace __instance)
+        {
+            if (BelbevanBakeRules.EternalFire && BelbevanOriginalSettings.IsOriginal(__instance))
+                __instance.GetComponentInParent<ZNetView>().GetZDO().Set("fuel", __instance.m_maxFuel);
+        }
+    }
+
+    [HarmonyPatch]
+    internal static class BelbevanOriginalHealthPatch
+    {
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        {
+            yield return AccessTools.Method(typeof(WearNTear), "Damage");
+            yield return AccessTools.Method(typeof(Destructible), "Damage");
+        }
+
+        private static bool Prefix(Component __instance)
+        {
+            return !BelbevanBakeRules.InfiniteOriginalHealth || !BelbevanOriginalSettings.IsOriginal(__instance);
+        }
+    }
+
+    [HarmonyPatch(typeof(Container), "Interact")]
+    internal static class BelbevanContainerInteractionPatch
+    {
+        private static bool Prefix(Container __instance, ref bool __result)
+        {
+            if (!BelbevanBakeRules.DisableContainerInteractions || !BelbevanOriginalSettings.IsOriginal(__instance)) return true;
+            __result = false;
+            return false;
+        }
+    }
+
+    [HarmonyPatch(typeof(Pickable), "Interact")]
+    internal static class BelbevanPickableInteractionPatch
+    {
+        private static bool Prefix(Pickable __instance, ref bool __result)
+        {
+            if (!BelbevanOriginalSettings.IsOriginal(__instance)) return true;
+            string name = Utils.GetPrefabName(__instance.gameObject);
+            if (!(Classification.IsVegetationIdentity(name, name) ? BelbevanBakeRules.DisableVegetationInteractions : BelbevanBakeRules.DisableCropInteractions)) return true;
+            __result = false;
+            return false;
+        }
+    }
+
     internal sealed class BelbevanDungeonVisualFix : MonoBehaviour
     {
         private bool noSnow;

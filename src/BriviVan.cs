@@ -17,7 +17,8 @@ namespace BriviVan
         private const int Magic = 0x31584C46; // FLX1 file signature
         private const int MaxVerts = 45000;
         private static float CellSize => BelbevanBakeRules.SpatialChunkSize;
-        private static readonly string Root = Path.Combine(BepInEx.Paths.BepInExRootPath, "PrefabBakerBakes");
+        private static string Root => Path.Combine(BelbevanBakeRules.OutputDestination == BelbevanBakeRules.BakeDestination.Global
+            ? Path.Combine(BepInEx.Paths.GameRootPath, "BepInEx") : BepInEx.Paths.BepInExRootPath, "PrefabBakerBakes");
         private static bool running;
         private static bool lastBakeSucceeded;
         private static bool VerboseDiagnostics => BelbevanPlugin.VerboseDiagnostics;
@@ -585,6 +586,20 @@ namespace BriviVan
 
             List<DynamicEntry> independent = new List<DynamicEntry>(); int extraColliders = 0, missingSpecial = 0;
             float yShift = float.IsInfinity(lowestY) ? 0f : -lowestY;
+            if (BelbevanBakeRules.EnableVirtualSnapping)
+            {
+                var snapPoints = new List<Vector3>(); var snaps = new List<Transform>();
+                foreach (Piece piece in pieces)
+                {
+                    GameObject source = piece.PrefabIndex >= 0 && piece.PrefabIndex < prefabs.Count ? PrefabManager.Instance.GetPrefab(prefabs[piece.PrefabIndex].Name) : null;
+                    global::Piece sourcePiece = source != null ? source.GetComponent<global::Piece>() : null;
+                    if (sourcePiece == null) continue;
+                    snaps.Clear(); sourcePiece.GetSnapPoints(snaps);
+                    foreach (Transform snap in snaps) snapPoints.Add(piece.World.MultiplyPoint3x4(source.transform.InverseTransformPoint(snap.position)) + Vector3.up * yShift);
+                }
+                SnapReceiver.SetIndex(prefabName, new SnapIndex(snapPoints));
+                SnapReceiver.Attach(root, prefabName);
+            }
             foreach (DynamicEntry entry in dynamicEntries)
             {
                 if (entry.Mode == BelbevanBakeRules.Mode.Interactive || entry.Mode == BelbevanBakeRules.Mode.VisualSeparate)

@@ -30,11 +30,12 @@ namespace BepInEx
         public static string ConfigPath { get; private set; }
         public static string PluginPath { get; private set; }
 
-        /// <summary>Points every path into the given game folder, as the loader does at start.</summary>
-        public static void SetGameRoot(string gameRoot)
+        /// <summary>Points the paths into the game folder, or into a mod manager's profile folder
+        /// when one is given, as the loader does at start.</summary>
+        public static void SetGameRoot(string gameRoot, string profile = null)
         {
             GameRootPath = Path.GetFullPath(gameRoot);
-            BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
+            BepInExRootPath = Path.Combine(profile == null ? GameRootPath : Path.GetFullPath(profile), "BepInEx");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
             PluginPath = Path.Combine(BepInExRootPath, "plugins");
         }
