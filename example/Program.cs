@@ -98,6 +98,7 @@ public static class Program
                 ZInput.PressButton("Attack");
                 break;
             case "ghost":
+                player.m_manualSnapPoint = a.Length > 5 ? int.Parse(a[5], CultureInfo.InvariantCulture) : -1;
                 Ghost(a[1], V(a, 2));
                 break;
             case "hit":
@@ -146,7 +147,8 @@ public static class Program
         Console.WriteLine("Aiming at " + target.name + " from " + player.transform.position);
     }
 
-    /// <summary>Holds a placement ghost of the piece there and prints the snap pair the game's search returns.</summary>
+    /// <summary>Holds a placement ghost of the piece there and prints the snap pair the game's search
+    /// returns; an optional fifth argument picks the ghost's manual snap point.</summary>
     private static void Ghost(string pieceName, Vector3 position)
     {
         GameObject prefab = ZNetScene.instance.GetPrefab(pieceName);
@@ -188,7 +190,7 @@ public static class Program
     private static void List(Transform t, int depth)
     {
         string components = string.Join(", ", t.GetComponents<Component>().Where(c => !(c is Transform)).Select(c => c.GetType().Name));
-        Console.WriteLine(new string(' ', depth * 2) + t.name + " " + t.position + " scale=" + t.lossyScale + " [" + components + "] " + State(t.gameObject));
+        Console.WriteLine(new string(' ', depth * 2) + t.name + " " + t.position + " rot=" + t.eulerAngles + " scale=" + t.lossyScale + " [" + components + "] " + State(t.gameObject));
         foreach (Transform child in t) List(child, depth + 1);
     }
 }

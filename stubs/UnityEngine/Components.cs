@@ -75,6 +75,23 @@ namespace UnityEngine
         public PhysicsMaterial sharedMaterial;
         public Bounds bounds => Renderer.WorldBounds(transform.localToWorldMatrix, LocalBounds);
         internal virtual Bounds LocalBounds => new Bounds();
+
+        /// <summary>The ray's entry into the collider's world bounds, with the face's normal.</summary>
+        internal virtual bool Intersect(Ray ray, out float distance, out Vector3 normal)
+        {
+            Bounds b = bounds;
+            normal = Vector3.zero;
+            if (!b.IntersectRay(ray, out distance)) return false;
+            Vector3 point = ray.GetPoint(distance);
+            normal = -ray.direction;
+            float closest = 0.001f;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                if (Mathf.Abs(point[axis] - b.min[axis]) < closest) { closest = Mathf.Abs(point[axis] - b.min[axis]); normal = Vector3.zero; normal[axis] = -1f; }
+                if (Mathf.Abs(point[axis] - b.max[axis]) < closest) { closest = Mathf.Abs(point[axis] - b.max[axis]); normal = Vector3.zero; normal[axis] = 1f; }
+            }
+            return true;
+        }
     }
 
     public sealed class BoxCollider : Collider
@@ -113,6 +130,33 @@ namespace UnityEngine
         public Mesh sharedMesh;
         public bool convex;
         internal override Bounds LocalBounds => sharedMesh != null ? sharedMesh.bounds : new Bounds();
+
+        /// <summary>A readable mesh is hit on its triangles; any other on its bounds.</summary>
+        internal override bool Intersect(Ray ray, out float distance, out Vector3 normal)
+        {
+            Vector3[] v = sharedMesh != null ? sharedMesh.vertices : new Vector3[0];
+            int[] t = sharedMesh != null ? sharedMesh.triangles : new int[0];
+            if (v.Length == 0 || t.Length == 0) return base.Intersect(ray, out distance, out normal);
+            Matrix4x4 m = transform.localToWorldMatrix;
+            distance = float.MaxValue;
+            normal = Vector3.zero;
+            for (int i = 0; i + 2 < t.Length; i += 3)
+            {
+                Vector3 a = m.MultiplyPoint3x4(v[t[i]]), e1 = m.MultiplyPoint3x4(v[t[i + 1]]) - a, e2 = m.MultiplyPoint3x4(v[t[i + 2]]) - a;
+                Vector3 p = Vector3.Cross(ray.direction, e2);
+                float det = Vector3.Dot(e1, p);
+                if (Mathf.Abs(det) < 1e-8f) continue;
+                Vector3 s = ray.origin - a;
+                float u = Vector3.Dot(s, p) / det;
+                Vector3 q = Vector3.Cross(s, e1);
+                float w = Vector3.Dot(ray.direction, q) / det, d = Vector3.Dot(e2, q) / det;
+                if (u < 0f || w < 0f || u + w > 1f || d < 0f || d >= distance) continue;
+                distance = d;
+                normal = Vector3.Cross(e1, e2).normalized;
+                if (Vector3.Dot(normal, ray.direction) > 0f) normal = -normal;
+            }
+            return distance < float.MaxValue;
+        }
     }
 
     public sealed class Rigidbody : Component
@@ -191,25 +235,11 @@ namespace UnityEngine
             bool found = false;
             foreach (Collider collider in Colliders(layerMask, queryTriggerInteraction))
             {
-                Bounds b = collider.bounds;
-                if (!b.IntersectRay(ray, out float distance) || distance > maxDistance || found && distance >= hitInfo.distance) continue;
-                Vector3 point = ray.GetPoint(distance);
-                hitInfo = new RaycastHit { point = point, distance = distance, collider = collider, normal = FaceNormal(b, point, ray.direction) };
+                if (!collider.Intersect(ray, out float distance, out Vector3 normal) || distance > maxDistance || found && distance >= hitInfo.distance) continue;
+                hitInfo = new RaycastHit { point = ray.GetPoint(distance), distance = distance, collider = collider, normal = normal };
                 found = true;
             }
             return found;
-        }
-
-        private static Vector3 FaceNormal(Bounds b, Vector3 point, Vector3 direction)
-        {
-            Vector3 best = -direction;
-            float closest = 0.001f;
-            for (int axis = 0; axis < 3; axis++)
-            {
-                if (Mathf.Abs(point[axis] - b.min[axis]) < closest) { closest = Mathf.Abs(point[axis] - b.min[axis]); best = Vector3.zero; best[axis] = -1f; }
-                if (Mathf.Abs(point[axis] - b.max[axis]) < closest) { closest = Mathf.Abs(point[axis] - b.max[axis]); best = Vector3.zero; best[axis] = 1f; }
-            }
-            return best;
         }
 
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
