@@ -289,6 +289,7 @@ namespace BriviVan
                         variant = new Material(source) { name = source.name + "_PrefabBaker_NoSnow" };
                         ApplyNoSnow(variant);
                         noSnowVariants[id] = variant;
+                        noSnowVariants[variant.GetInstanceID()] = variant;
                     }
                     replacements[i] = variant;
                 }
