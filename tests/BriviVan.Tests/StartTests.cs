@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -26,13 +27,21 @@ namespace BriviVan.Tests
             Assert.Contains(CommandManager.Instance.CustomCommands, c => c.Name == "bake");
             Assert.Contains(Harmony.GetPatchInfo(snapSearch).Postfixes, p => p.owner == "PrefabBaker.patches");
             Assert.Contains(Harmony.GetPatchInfo(AccessTools.Method(typeof(Player), "UpdatePlacement")).Prefixes, p => p.owner == "PrefabBaker.patches");
-            Assert.NotNull(ObjectDB.instance.GetItemPrefab("PrefabBaker_RollingPin"));
+            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item.name == "PrefabBaker_RollingPin");
+            Assert.Equal("piece_workbench", recipe.m_craftingStation.name);
+            Assert.Equal(2, recipe.m_resources.Single(r => r.m_resItem.name == "Wood").m_amount);
             string[] sections = File.ReadAllLines(game.ConfigFile).Where(l => l.StartsWith("[")).ToArray();
             Assert.Equal(new[] { "[General]" }, sections);
+            var receiving = new UnityEngine.GameObject("receiving", typeof(ZNetView));
+            SnapReceiver.SetIndex("probe", new SnapIndex(new List<UnityEngine.Vector3> { UnityEngine.Vector3.zero }));
+            SnapReceiver.Attach(receiving, "probe");
+            Assert.True(receiving.GetComponent<SnapReceiver>().TryGet(out _, out _));
 
             UnityEngine.Object.DestroyImmediate(Chainloader.ManagerObject);
 
             Assert.Null(BelbevanPlugin.Instance);
+            Assert.False(receiving.GetComponent<SnapReceiver>().TryGet(out _, out _));
+            Assert.Empty(SnapReceiver.Active);
             Assert.True(Harmony.GetPatchInfo(snapSearch) == null || Harmony.GetPatchInfo(snapSearch).Postfixes.Count == 0);
         }
     }
