@@ -63,6 +63,16 @@ namespace BriviVan
         }
 
 
+        /// <summary>
+        /// Baker-managed originals are the objects marked with OriginalZdoKey, also after they are
+        /// re-created from their ZDOs; the settings for originals act on them only.
+        /// </summary>
+        internal static bool IsOriginal(Component component)
+        {
+            ZNetView view = component.GetComponentInParent<ZNetView>();
+            return view != null && view.IsValid() && view.GetZDO().GetBool(OriginalZdoKey, false);
+        }
+
         internal static void LockVegetationPhysics(GameObject obj, string prefabName)
         {
             int bodies = 0;
@@ -468,25 +478,12 @@ namespace BriviVan
         }
     }
 
-    /// <summary>
-    /// The settings that act on Baker-managed originals only: objects the spawner marked with
-    /// OriginalZdoKey, also after they are re-created from their ZDOs.
-    /// </summary>
-    internal static class BelbevanOriginalSettings
-    {
-        internal static bool IsOriginal(Component component)
-        {
-            ZNetView view = component.GetComponentInParent<ZNetView>();
-            return view != null && view.IsValid() && view.GetZDO().GetBool(BelbevanDynamicSpawner.OriginalZdoKey, false);
-        }
-    }
-
     [HarmonyPatch(typeof(Fireplace), "UpdateFireplace")]
     internal static class BelbevanEternalFirePatch
     {
         private static void Prefix(Fireplace __instance)
         {
-            if (BelbevanBakeRules.EternalFire && BelbevanOriginalSettings.IsOriginal(__instance))
+            if (BelbevanBakeRules.EternalFire && BelbevanDynamicSpawner.IsOriginal(__instance))
                 __instance.GetComponentInParent<ZNetView>().GetZDO().Set("fuel", __instance.m_maxFuel);
         }
     }
@@ -502,7 +499,7 @@ namespace BriviVan
 
         private static bool Prefix(Component __instance)
         {
-            return !BelbevanBakeRules.InfiniteOriginalHealth || !BelbevanOriginalSettings.IsOriginal(__instance);
+            return !BelbevanBakeRules.InfiniteOriginalHealth || !BelbevanDynamicSpawner.IsOriginal(__instance);
         }
     }
 
@@ -511,7 +508,7 @@ namespace BriviVan
     {
         private static bool Prefix(Container __instance, ref bool __result)
         {
-            if (!BelbevanBakeRules.DisableContainerInteractions || !BelbevanOriginalSettings.IsOriginal(__instance)) return true;
+            if (!BelbevanBakeRules.DisableContainerInteractions || !BelbevanDynamicSpawner.IsOriginal(__instance)) return true;
             __result = false;
             return false;
         }
@@ -522,7 +519,7 @@ namespace BriviVan
     {
         private static bool Prefix(Pickable __instance, ref bool __result)
         {
-            if (!BelbevanOriginalSettings.IsOriginal(__instance)) return true;
+            if (!BelbevanDynamicSpawner.IsOriginal(__instance)) return true;
             string name = Utils.GetPrefabName(__instance.gameObject);
             if (!(Classification.IsVegetationIdentity(name, name) ? BelbevanBakeRules.DisableVegetationInteractions : BelbevanBakeRules.DisableCropInteractions)) return true;
             __result = false;

@@ -30,7 +30,8 @@ namespace BriviVan.Tests
             Near(new[] { 0f, 90f, 0f }, Vector(chest, "rot="), 0.1f);
             Assert.Contains("prefabbaker_dungeon_original=true", chest);
             Near(new[] { 9f, 0.2f, 10f }, Vector(Assert.Single(Objects(output, "Haldor"))));
-            Assert.Contains("prefabbaker_original_0=true prefabbaker_original_1=true", Assert.Single(Objects(output, "BakedPrefab_L")));
+            string clone = Assert.Single(Objects(output, "BakedPrefab_L"));
+            Assert.Contains("[ZNetView, BelbevanDynamicSpawner] zdo{prefabbaker_original_0=true prefabbaker_original_1=true}", clone);
         }
 
         [Fact]
