@@ -63,7 +63,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public sealed class PhysicsMaterial : Object { }
@@ -165,23 +164,16 @@ namespace UnityEngine
         public Vector3 angularVelocity;
         public bool useGravity = true;
         public bool isKinematic;
-        public float mass = 1f;
     }
 
     public sealed class Light : Behaviour
     {
-        public Color color = Color.white;
-        public float intensity = 1f;
-        public float range = 10f;
     }
 
     public sealed class ParticleSystem : Component { }
 
     public sealed class Animator : Behaviour
     {
-        private readonly List<string> triggers = new List<string>();
-        public void SetTrigger(string name) => triggers.Add(name);
-        public void ResetTrigger(string name) => triggers.Remove(name);
     }
 
     public sealed class LODGroup : Component
@@ -192,8 +184,6 @@ namespace UnityEngine
 
     public sealed class Camera : Behaviour
     {
-        public float fieldOfView = 65f;
-        public static Camera main => Object.FindObjectOfType<Camera>();
     }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
@@ -201,11 +191,7 @@ namespace UnityEngine
     public struct LayerMask
     {
         private static readonly string[] Names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "effect", "character", "piece", "terrain", "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "character_ghost", "hitbox", "skybox", "Default_small", "WaterVolume", "weapon", "blocker", "pathblocker", "viewblock", "character_net", "character_noenv", "vehicle", "", "", "" };
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Names.Length ? Names[layer] : "";
         public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (mask, layer) => mask | 1 << layer);
     }
 
@@ -215,7 +201,6 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -251,12 +236,6 @@ namespace UnityEngine
                 if (collider.bounds.SqrDistance(position) <= radius * radius) results[count++] = collider;
             }
             return count;
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers)
-        {
-            var buffer = new Collider[1024];
-            return buffer.Take(OverlapSphereNonAlloc(position, radius, buffer, layerMask)).ToArray();
         }
     }
 }

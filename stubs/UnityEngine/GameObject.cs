@@ -15,9 +15,7 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
         public Transform transform { get; }
-        public GameObject gameObject => this;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
@@ -55,7 +53,6 @@ namespace UnityEngine
 
         internal IEnumerable<Component> Live => components.Where(c => !c.destroyed);
         public T GetComponent<T>() => Live.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => Live.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -83,9 +80,6 @@ namespace UnityEngine
             }
             return default;
         }
-
-        public static GameObject Find(string name) =>
-            SceneManagement.SceneManager.roots.Where(r => r.activeInHierarchy).SelectMany(r => r.GetComponentsInChildren<Transform>()).FirstOrDefault(t => t.name == name)?.gameObject;
     }
 
     public class Component : Object
@@ -94,14 +88,10 @@ namespace UnityEngine
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
         public override string name { get => owner.name; set => owner.name = value; }
-        public string tag { get => owner.tag; set => owner.tag = value; }
         internal override bool IsDestroyed => destroyed || owner == null || owner.destroyed;
         public bool CompareTag(string value) => owner.CompareTag(value);
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
-        public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>(false);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
@@ -129,8 +119,6 @@ namespace UnityEngine
     {
         internal bool started;
         public Coroutine StartCoroutine(IEnumerator routine) => Lifecycle.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() => Lifecycle.StopCoroutines(this);
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -148,10 +136,8 @@ namespace UnityEngine
         public static int frameCount { get; private set; }
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
-        public static float timeScale { get; set; } = 1f;
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
 
         internal static void Advance(float delta)
         {

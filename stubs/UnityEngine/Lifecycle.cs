@@ -96,11 +96,6 @@ namespace UnityEngine
             return coroutine;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine c in coroutines) if (c.owner == (object)owner) c.done = true;
-        }
-
         internal static void StepCoroutines()
         {
             foreach (Coroutine c in coroutines.ToArray())

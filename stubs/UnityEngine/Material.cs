@@ -69,7 +69,6 @@ namespace UnityEngine
         }
 
         private static int Id(string name) => Shader.PropertyToID(name);
-        internal static Vector4 ToVector(Color c) => new Vector4(c.r, c.g, c.b, c.a);
         internal static Color ToColor(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool HasProperty(string name) => HasProperty(Id(name));
@@ -77,45 +76,22 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) => SetFloat(Id(name), value);
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Id(name));
-        public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float f) ? f : ints.TryGetValue(nameID, out int i) ? i : 0f;
-
-        public void SetInt(string name, int value) => SetInt(Id(name), value);
-        public void SetInt(int nameID, int value) => floats[nameID] = value;
-        public int GetInt(string name) => GetInt(Id(name));
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
 
         public void SetInteger(string name, int value) => SetInteger(Id(name), value);
         public void SetInteger(int nameID, int value) => ints[nameID] = value;
-        public int GetInteger(string name) => GetInteger(Id(name));
-        public int GetInteger(int nameID) => ints.TryGetValue(nameID, out int i) ? i : floats.TryGetValue(nameID, out float f) ? (int)f : 0;
 
         public void SetColor(string name, Color value) => SetColor(Id(name), value);
         public void SetColor(int nameID, Color value) { colors[nameID] = value; vectors.Remove(nameID); }
         public Color GetColor(string name) => GetColor(Id(name));
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : vectors.TryGetValue(nameID, out Vector4 v) ? ToColor(v) : default;
 
-        public void SetVector(string name, Vector4 value) => SetVector(Id(name), value);
-        public void SetVector(int nameID, Vector4 value) { vectors[nameID] = value; colors.Remove(nameID); }
-        public Vector4 GetVector(string name) => GetVector(Id(name));
-        public Vector4 GetVector(int nameID) => vectors.TryGetValue(nameID, out Vector4 v) ? v : colors.TryGetValue(nameID, out Color c) ? ToVector(c) : default;
-
-        public void SetTexture(string name, Texture value) => SetTexture(Id(name), value);
-        public void SetTexture(int nameID, Texture value) => textures[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Id(name));
         public Texture GetTexture(int nameID) => textures.TryGetValue(nameID, out Texture t) ? t : null;
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public void EnableKeyword(string keyword) { if (!string.IsNullOrEmpty(keyword) && !keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public string[] shaderKeywords
-        {
-            get => keywords.ToArray();
-            set { keywords = new List<string>(); if (value != null) foreach (string k in value) EnableKeyword(k); }
-        }
     }
 
     public sealed class MaterialPropertyBlock
@@ -125,40 +101,8 @@ namespace UnityEngine
         private readonly Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
         private readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
 
-        private static int Id(string name) => Shader.PropertyToID(name);
-
-        public void SetFloat(string name, float value) => SetFloat(Id(name), value);
         public void SetFloat(int nameID, float value) => floats[nameID] = value;
-        public void SetInt(string name, int value) => SetFloat(Id(name), value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
-        public void SetColor(string name, Color value) => SetColor(Id(name), value);
         public void SetColor(int nameID, Color value) { colors[nameID] = value; vectors.Remove(nameID); }
-        public void SetVector(string name, Vector4 value) => SetVector(Id(name), value);
-        public void SetVector(int nameID, Vector4 value) { vectors[nameID] = value; colors.Remove(nameID); }
-        public void SetTexture(string name, Texture value) => SetTexture(Id(name), value);
-        public void SetTexture(int nameID, Texture value) => textures[nameID] = value;
-
-        public float GetFloat(string name) => GetFloat(Id(name));
-        public float GetFloat(int nameID) => floats.TryGetValue(nameID, out float f) ? f : 0f;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => (int)GetFloat(nameID);
-        public Color GetColor(string name) => GetColor(Id(name));
-        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color c) ? c : vectors.TryGetValue(nameID, out Vector4 v) ? Material.ToColor(v) : default;
-        public Vector4 GetVector(string name) => GetVector(Id(name));
-        public Vector4 GetVector(int nameID) => vectors.TryGetValue(nameID, out Vector4 v) ? v : colors.TryGetValue(nameID, out Color c) ? Material.ToVector(c) : default;
-        public Texture GetTexture(string name) => GetTexture(Id(name));
-        public Texture GetTexture(int nameID) => textures.TryGetValue(nameID, out Texture t) ? t : null;
-
-        public bool HasFloat(string name) => HasFloat(Id(name));
-        public bool HasFloat(int nameID) => floats.ContainsKey(nameID);
-        public bool HasColor(string name) => HasColor(Id(name));
-        public bool HasColor(int nameID) => colors.ContainsKey(nameID);
-        public bool HasVector(string name) => HasVector(Id(name));
-        public bool HasVector(int nameID) => vectors.ContainsKey(nameID);
-        public bool HasTexture(string name) => HasTexture(Id(name));
-        public bool HasTexture(int nameID) => textures.ContainsKey(nameID);
-        public bool HasProperty(string name) => HasProperty(Id(name));
-        public bool HasProperty(int nameID) => HasFloat(nameID) || HasColor(nameID) || HasVector(nameID) || HasTexture(nameID);
 
         public bool isEmpty => floats.Count == 0 && colors.Count == 0 && vectors.Count == 0 && textures.Count == 0;
         public void Clear() { floats.Clear(); colors.Clear(); vectors.Clear(); textures.Clear(); }
@@ -181,10 +125,8 @@ namespace UnityEngine
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum RenderTextureFormat { ARGB32 = 0 }
+    public enum RenderTextureReadWrite { Default }
 
     // Pixels are RGBA bytes, row 0 at the bottom (Unity's texture convention).
     public class Texture : Object
@@ -195,8 +137,6 @@ namespace UnityEngine
         protected Texture() { }
         public virtual int width => w;
         public virtual int height => h;
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
-        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
 
         internal void Allocate(int width, int height)
         {
@@ -226,7 +166,6 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { Allocate(width, height); this.format = format; }
 
         public TextureFormat format { get; private set; }
@@ -239,27 +178,10 @@ namespace UnityEngine
             base.Write(x, y, c);
         }
 
-        public Color GetPixel(int x, int y) => w == 0 || h == 0 ? default : Read(Math.Clamp(x, 0, w - 1), Math.Clamp(y, 0, h - 1));
-        public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < w && y < h) Write(x, y, color); }
-        public Color[] GetPixels()
-        {
-            var result = new Color[w * h];
-            for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) result[y * w + x] = Read(x, y);
-            return result;
-        }
-        public void SetPixels(Color[] colors)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            if (colors.Length != w * h) throw new ArgumentException("Array size must be at least width*height");
-            for (int y = 0; y < h; y++) for (int x = 0; x < w; x++) Write(x, y, colors[y * w + x]);
-        }
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { if (makeNoLongerReadable) isReadable = false; }
-        public bool Reinitialize(int width, int height) { Allocate(width, height); return true; }
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { Allocate(width, height); this.format = format; return true; }
         internal void SetFormat(TextureFormat value) => format = value;
 
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) => ReadPixels(source, destX, destY);
         public void ReadPixels(Rect source, int destX, int destY)
         {
             RenderTexture src = RenderTexture.active;
@@ -279,19 +201,13 @@ namespace UnityEngine
     {
         public static RenderTexture active { get; set; }
 
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { Allocate(width, height); this.depth = depth; this.format = format; }
 
         public int depth { get; }
         public RenderTextureFormat format { get; }
         public bool released { get; private set; }
-        public bool Create() { released = false; return true; }
         public void Release() => released = true;
-        public bool IsCreated() => !released;
 
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
             => new RenderTexture(width, height, depthBuffer, format) { name = "TempBuffer " + width + "x" + height };
         public static void ReleaseTemporary(RenderTexture temp) { if (!(temp is null)) temp.Release(); }
@@ -363,11 +279,9 @@ namespace UnityEngine
 
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         // pivot is given normalized (0..1 of rect) like Unity; the pivot property reports it in pixels relative to rect.
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {

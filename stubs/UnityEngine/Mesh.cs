@@ -9,12 +9,11 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public static class SystemInfo
     {
         public static bool supportsAsyncGPUReadback { get; set; } = true;
-        public static string graphicsDeviceName => "Stand-in device";
     }
 
     public sealed class Mesh : Object
@@ -39,11 +38,9 @@ namespace UnityEngine
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
         public bool isReadable => readable;
         public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable && readable) readable = false; }
-        public void MarkDynamic() { }
 
         private static T[] Copy<T>(T[] a) => a == null ? Array.Empty<T>() : (T[])a.Clone();
         private T[] Read<T>(T[] a) => readable ? (T[])a.Clone() : Array.Empty<T>();
-        private static void Fill<T>(T[] source, List<T> dest) { if (dest == null) throw new ArgumentNullException(nameof(dest)); dest.Clear(); dest.AddRange(source); }
 
         public Vector3[] vertices { get => Read(verts); set => verts = Copy(value); }
         public Vector2[] uv { get => Read(uv0); set => uv0 = Copy(value); }
@@ -56,12 +53,6 @@ namespace UnityEngine
         public void SetNormals(List<Vector3> inNormals) => norms = inNormals == null ? Array.Empty<Vector3>() : inNormals.ToArray();
         public void SetTangents(List<Vector4> inTangents) => tans = inTangents == null ? Array.Empty<Vector4>() : inTangents.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv0 = uvs == null ? Array.Empty<Vector2>() : uvs.ToArray(); }
-        public void GetVertices(List<Vector3> dest) => Fill(vertices, dest);
-        public void GetNormals(List<Vector3> dest) => Fill(normals, dest);
-        public void GetTangents(List<Vector4> dest) => Fill(tangents, dest);
-        public void GetUVs(int channel, List<Vector2> dest) => Fill(channel == 0 ? uv : Array.Empty<Vector2>(), dest);
-
-        public void Clear() { verts = Array.Empty<Vector3>(); uv0 = Array.Empty<Vector2>(); norms = Array.Empty<Vector3>(); tans = Array.Empty<Vector4>(); subMeshes = new List<SubMesh> { new SubMesh() }; bounds = default; }
 
         public int subMeshCount
         {
@@ -86,9 +77,7 @@ namespace UnityEngine
             set { subMeshCount = 1; subMeshes[0] = new SubMesh { indices = Copy(value) }; RecalculateBounds(); }
         }
 
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
         public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true, 0);
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds, baseVertex);
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0)
         {
             if (submesh < 0 || submesh >= subMeshes.Count) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
@@ -106,8 +95,6 @@ namespace UnityEngine
 
         private void CheckSubMesh(int submesh) { if (submesh < 0 || submesh >= subMeshes.Count) throw new IndexOutOfRangeException("Specified sub mesh is out of range. Must be greater or equal to 0 and less than subMeshCount."); }
         public int[] GetTriangles(int submesh) { CheckSubMesh(submesh); return readable ? AbsoluteIndices(submesh) : Array.Empty<int>(); }
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public uint GetBaseVertex(int submesh) { CheckSubMesh(submesh); return (uint)subMeshes[submesh].baseVertex; }
         public MeshTopology GetTopology(int submesh) { CheckSubMesh(submesh); return subMeshes[submesh].topology; }
 
         public SubMeshDescriptor GetSubMesh(int index)
@@ -236,30 +223,16 @@ namespace UnityEngine
 
     public sealed class GraphicsBuffer : IDisposable
     {
-        [Flags] public enum Target { Vertex = 1, Index = 2, CopySource = 4, CopyDestination = 8, Structured = 16, Raw = 32 }
+        [Flags] public enum Target { Vertex = 1, Index = 2 }
 
         internal byte[] data;
         internal bool released;
 
         internal GraphicsBuffer(Target target, byte[] data, int count, int stride) { this.target = target; this.data = data; this.count = count; this.stride = stride; }
-        public GraphicsBuffer(Target target, int count, int stride) : this(target, new byte[count * stride], count, stride) { }
 
         public Target target { get; }
         public int count { get; }
         public int stride { get; }
-        public bool IsValid() => !released;
-        public void GetData<T>(T[] array) where T : struct
-        {
-            if (released) throw new InvalidOperationException("The GraphicsBuffer has been released.");
-            MemoryMarshal.Cast<byte, T>(data).Slice(0, Math.Min(array.Length, data.Length / Marshal.SizeOf<T>())).CopyTo(array);
-        }
-        public void SetData<T>(T[] array) where T : struct
-        {
-            if (released) throw new InvalidOperationException("The GraphicsBuffer has been released.");
-            ReadOnlySpan<byte> bytes = MemoryMarshal.AsBytes(array.AsSpan());
-            bytes.Slice(0, Math.Min(bytes.Length, data.Length)).CopyTo(data);
-        }
-        public void Release() => released = true;
         public void Dispose() => released = true;
     }
 }
@@ -267,9 +240,9 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
-    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0 }
+    public enum VertexAttributeFormat { Float32 }
+    public enum ShadowCastingMode { Off, On }
 
     public struct SubMeshDescriptor
     {
@@ -285,12 +258,8 @@ namespace UnityEngine.Rendering
         private readonly bool error;
         internal AsyncGPUReadbackRequest(byte[] bytes, bool error) { this.bytes = bytes; this.error = error; }
 
-        public bool done => true;
         public bool hasError => error || bytes == null;
-        public int layerCount => 1;
-        public int layerDataSize => bytes?.Length ?? 0;
         public void WaitForCompletion() { }
-        public void Update() { }
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct
         {
             if (hasError) throw new InvalidOperationException("Cannot access the data as the readback request has an error.");
@@ -306,31 +275,21 @@ namespace UnityEngine.Rendering
             if (src == null || src.released || !SystemInfo.supportsAsyncGPUReadback) return new AsyncGPUReadbackRequest(null, true);
             return new AsyncGPUReadbackRequest((byte[])src.data.Clone(), false);
         }
-        public static AsyncGPUReadbackRequest Request(GraphicsBuffer src, Action<AsyncGPUReadbackRequest> callback)
-        {
-            AsyncGPUReadbackRequest request = Request(src);
-            callback?.Invoke(request);
-            return request;
-        }
     }
 }
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Invalid, None }
 
     public struct NativeArray<T> : IDisposable, IEnumerable<T> where T : struct
     {
         private T[] items;
         public NativeArray(T[] array, Allocator allocator) { if (array == null) throw new ArgumentNullException(nameof(array)); items = (T[])array.Clone(); }
-        public NativeArray(int length, Allocator allocator) { items = new T[length]; }
 
-        public bool IsCreated => items != null;
-        public int Length => items?.Length ?? 0;
         public T this[int index] { get => Items[index]; set => Items[index] = value; }
         private T[] Items => items ?? throw new ObjectDisposedException("The NativeArray has been deallocated.");
         public T[] ToArray() => (T[])Items.Clone();
-        public void CopyTo(T[] array) => Array.Copy(Items, array, Items.Length);
         public void Dispose() => items = null;
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)Items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();

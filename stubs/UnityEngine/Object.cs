@@ -6,7 +6,7 @@ using System.Threading;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
+    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -31,7 +31,6 @@ namespace UnityEngine
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !IsNull(o);
 
         /// <summary>Copy used by Instantiate for assets (materials, meshes, textures).</summary>
         internal virtual Object CloneAsset()
@@ -43,7 +42,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false, default, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Instantiate(original, parent, true, position, rotation);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false, default, default);
 
         private static T Instantiate<T>(T original, Transform parent, bool place, Vector3 position, Quaternion rotation) where T : Object
@@ -81,12 +79,6 @@ namespace UnityEngine
 
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
-
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var result = new List<T>();
@@ -113,8 +105,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Unity Warning] " + message);
         public static void LogError(object message) => Console.WriteLine("[Unity Error] " + message);
         public static void LogException(Exception exception) => Console.WriteLine("[Unity Exception] " + exception);
     }

@@ -1,7 +1,6 @@
 // Plain stand-in of the Unity engine: the Transform hierarchy with real local and world matrices.
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -14,11 +13,7 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
 
         public Transform parent { get => parentTransform; set => SetParent(value, true); }
-        public Transform root => parentTransform == null ? this : parentTransform.root;
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-        public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -41,24 +36,17 @@ namespace UnityEngine
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
 
         public Vector3 TransformPoint(Vector3 point) => localToWorldMatrix.MultiplyPoint3x4(point);
         public Vector3 InverseTransformPoint(Vector3 point) => worldToLocalMatrix.MultiplyPoint3x4(point);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-        public Vector3 TransformVector(Vector3 vector) => localToWorldMatrix.MultiplyVector(vector);
         public void SetPositionAndRotation(Vector3 worldPosition, Quaternion worldRotation) { position = worldPosition; rotation = worldRotation; }
         public void LookAt(Vector3 target)
         {
             if ((target - position).sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(target - position, Vector3.up);
         }
 
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
             SetParentSilently(newParent, worldPositionStays);

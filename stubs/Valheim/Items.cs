@@ -14,7 +14,6 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public int m_stack = 1;
         public SharedData m_shared = new SharedData();
 
         [Serializable]
@@ -41,7 +40,6 @@ public class Attack
 public class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public CraftingStation m_craftingStation;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
@@ -87,11 +85,8 @@ public class MineRock5 : HealthObject { }
 public class Container : MonoBehaviour, Interactable
 {
     public string m_name = "Chest";
-    public int m_width = 5;
-    public int m_height = 2;
     private ZNetView m_nview;
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
-    public bool IsOpen() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("open");
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)
@@ -167,7 +162,7 @@ public class Pickable : MonoBehaviour, Interactable
     }
 }
 
-public class Trader : MonoBehaviour { public string m_name = "Trader"; }
+public class Trader : MonoBehaviour { }
 public class CraftingStation : MonoBehaviour { public string m_name = ""; }
 public class Bed : MonoBehaviour { }
 public class ItemStand : MonoBehaviour { }

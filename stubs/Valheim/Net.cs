@@ -22,15 +22,12 @@ public class ZDO
     public Vector3 GetPosition() => m_position;
     public Quaternion GetRotation() => m_rotation;
     public void SetPosition(Vector3 position) => m_position = position;
-    public void SetRotation(Quaternion rotation) => m_rotation = rotation;
     public bool GetBool(string name, bool defaultValue = false) => values.TryGetValue(name, out object v) && v is bool b ? b : defaultValue;
     public float GetFloat(string name, float defaultValue = 0f) => values.TryGetValue(name, out object v) && v is float f ? f : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => values.TryGetValue(name, out object v) && v is int i ? i : defaultValue;
-    public string GetString(string name, string defaultValue = "") => values.TryGetValue(name, out object v) && v is string s ? s : defaultValue;
     public void Set(string name, bool value) => values[name] = value;
     public void Set(string name, float value) => values[name] = value;
     public void Set(string name, int value) => values[name] = value;
-    public void Set(string name, string value) => values[name] = value;
     public override string ToString() => string.Join(" ", values.Select(p => p.Key + "=" + Format(p.Value)));
     internal static string Format(object value) => value is float f ? f.ToString("R", CultureInfo.InvariantCulture) : value is bool b ? (b ? "true" : "false") : value.ToString();
 }
@@ -96,7 +93,6 @@ public class ZNetView : MonoBehaviour
     public static ZDO m_initZDO;
     public static bool m_forceDisableInit;
     public bool m_persistent;
-    public bool m_distant;
     private ZDO m_zdo;
 
     private void Awake()

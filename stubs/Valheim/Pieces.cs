@@ -8,8 +8,8 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, Furniture = 4 }
-    [Flags] public enum UsageTagFlags { None = 0, NoConfigurationNeeded = 1 }
+    public enum PieceCategory { Misc = 0 }
+    [Flags] public enum UsageTagFlags { NoConfigurationNeeded = 1 }
 
     [Serializable]
     public class Requirement
@@ -69,7 +69,7 @@ public class PieceTable : MonoBehaviour
 
 public class Skills : MonoBehaviour
 {
-    public enum SkillType { None = 0, Swords = 1, Axes = 7, WoodCutting = 13, Crafting = 107 }
+    public enum SkillType { None = 0 }
 }
 
 public class HitData

@@ -15,7 +15,6 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     protected ItemDrop.ItemData m_rightItem;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
 }
 
 public class Player : Humanoid
