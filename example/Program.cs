@@ -154,10 +154,8 @@ public static class Program
         GameObject prefab = ZNetScene.instance.GetPrefab(pieceName);
         if (prefab == null || prefab.GetComponent<Piece>() == null) throw new InvalidOperationException("No piece " + pieceName);
         if (ghost != null) Object.Destroy(ghost);
-        ZNetView.m_forceDisableInit = true;
-        try { ghost = Object.Instantiate(prefab, position, Quaternion.identity); }
-        finally { ZNetView.m_forceDisableInit = false; }
-        foreach (Transform t in ghost.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("ghost");
+        ghost = Player.CreateGhost(prefab);
+        ghost.transform.position = position;
         bool found = player.FindClosestSnapPoints(ghost.transform, SnapDistance, out Transform a, out Transform b, new List<Piece>());
         if (!found) { Console.WriteLine("Snap: none"); return; }
         Console.WriteLine("Snap: " + a.name + " " + a.position.ToString("F3") + " -> " + b.parent.name + "/" + b.name + " " + b.position.ToString("F3"));

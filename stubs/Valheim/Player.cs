@@ -86,12 +86,19 @@ public class Player : Humanoid
         if (m_placementGhost != null) Destroy(m_placementGhost);
         m_placementGhost = null;
         Piece piece = m_buildPieces?.GetSelectedPiece();
-        if (piece == null) return;
+        if (piece != null) m_placementGhost = CreateGhost(piece.gameObject);
+    }
+
+    /// <summary>A copy of the piece that gets no ZDO and sits on the ghost layer, out of the world's queries.</summary>
+    public static GameObject CreateGhost(GameObject prefab)
+    {
+        GameObject ghost;
         ZNetView.m_forceDisableInit = true;
-        try { m_placementGhost = Instantiate(piece.gameObject); }
+        try { ghost = Instantiate(prefab); }
         finally { ZNetView.m_forceDisableInit = false; }
-        m_placementGhost.name = piece.gameObject.name;
-        foreach (Transform t in m_placementGhost.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("ghost");
+        ghost.name = prefab.name;
+        foreach (Transform t in ghost.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = LayerMask.NameToLayer("ghost");
+        return ghost;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
