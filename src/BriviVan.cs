@@ -239,9 +239,8 @@ namespace BriviVan
             result = Matrix4x4.identity;
             try
             {
-                Vector3 p = new Vector3(Float(f[2]), Float(f[3]), Float(f[4])); int propertiesStart = -1;
-                for (int i = 5; i < f.Length; i++) if (f[i].Length == 0) { propertiesStart = i; break; }
-                if (propertiesStart < 0 || propertiesStart + 3 >= f.Length) return false;
+                Vector3 p = new Vector3(Float(f[2]), Float(f[3]), Float(f[4])); int propertiesStart = f.Length > 12 && f[12].Length > 0 ? 9 : 8;
+                if (propertiesStart + 3 >= f.Length) return false;
                 Quaternion rotation;
                 if (propertiesStart - 5 == 4) rotation = new Quaternion(Float(f[5]), Float(f[6]), Float(f[7]), Float(f[8]));
                 else if (propertiesStart - 5 == 3) rotation = Quaternion.Euler(Float(f[5]), Float(f[6]), Float(f[7]));

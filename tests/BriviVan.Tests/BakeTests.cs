@@ -93,19 +93,23 @@ namespace BriviVan.Tests
                 Piece("piece_chest_wood", 1, 0, 0, "0;0.7071068;0;0.7071068", "1;2;1"),
                 Piece("piece_chest_wood", -1, 0, 0, "0;90;0", "2;1;1"),
                 Piece("fire_pit", 0, 0, 0, "0;0;0;1;0"),
+                "piece_chest_wood;Misc;0;0;2;0;0;0;1;FineWood:3;1;1;3",
+                "woodwall;Misc;0;0;-2;0;90;0;Welcome home;1;1;1;",
                 "woodwall;Misc;0;0;0;0;0;0;1",
                 "woodwall;Misc;x;0;0;0;0;0;1;;1;1;1");
 
-            Assert.Contains("Baked T: 1 static, 2 originals, 3 skipped", game.Run("bake T"));
+            Assert.Contains("Baked T: 2 static, 3 originals, 3 skipped", game.Run("bake T"));
             string[] chests = Objects(game.Run("place BakedPrefab_T 10 0 10", "list"), "piece_chest_wood");
 
-            Assert.Equal(2, chests.Length);
+            Assert.Equal(3, chests.Length);
             Near(new[] { 11f, 0f, 10f }, Vector(chests[0]));
             Near(new[] { 0f, 90f, 0f }, Vector(chests[0], "rot="), 0.1f);
             Near(new[] { 1f, 2f, 1f }, Vector(chests[0], "scale="));
             Near(new[] { 9f, 0f, 10f }, Vector(chests[1]));
             Near(new[] { 0f, 90f, 0f }, Vector(chests[1], "rot="), 0.1f);
             Near(new[] { 2f, 1f, 1f }, Vector(chests[1], "scale="));
+            Near(new[] { 10f, 0f, 12f }, Vector(chests[2]));
+            Near(new[] { 1f, 1f, 3f }, Vector(chests[2], "scale="));
         }
 
         [Fact]
