@@ -588,14 +588,18 @@ namespace BriviVan
             float yShift = float.IsInfinity(lowestY) ? 0f : -lowestY;
             if (BelbevanBakeRules.EnableVirtualSnapping)
             {
-                var snapPoints = new List<Vector3>(); var snaps = new List<Transform>();
+                var snapPoints = new List<Vector3>(); var snaps = new List<Transform>(); var localSnaps = new Dictionary<int, List<Vector3>>();
                 foreach (Piece piece in pieces)
                 {
-                    GameObject source = piece.PrefabIndex >= 0 && piece.PrefabIndex < prefabs.Count ? PrefabManager.Instance.GetPrefab(prefabs[piece.PrefabIndex].Name) : null;
-                    global::Piece sourcePiece = source != null ? source.GetComponent<global::Piece>() : null;
-                    if (sourcePiece == null) continue;
-                    snaps.Clear(); sourcePiece.GetSnapPoints(snaps);
-                    foreach (Transform snap in snaps) snapPoints.Add(piece.World.MultiplyPoint3x4(source.transform.InverseTransformPoint(snap.position)) + Vector3.up * yShift);
+                    if (!localSnaps.TryGetValue(piece.PrefabIndex, out List<Vector3> local))
+                    {
+                        local = new List<Vector3>(); localSnaps.Add(piece.PrefabIndex, local);
+                        GameObject source = piece.PrefabIndex >= 0 && piece.PrefabIndex < prefabs.Count ? PrefabManager.Instance.GetPrefab(prefabs[piece.PrefabIndex].Name) : null;
+                        global::Piece sourcePiece = source != null ? source.GetComponent<global::Piece>() : null;
+                        snaps.Clear(); if (sourcePiece != null) sourcePiece.GetSnapPoints(snaps);
+                        foreach (Transform snap in snaps) local.Add(source.transform.InverseTransformPoint(snap.position));
+                    }
+                    foreach (Vector3 point in local) snapPoints.Add(piece.World.MultiplyPoint3x4(point) + Vector3.up * yShift);
                 }
                 SnapReceiver.SetIndex(prefabName, new SnapIndex(snapPoints));
                 SnapReceiver.Attach(root, prefabName);
