@@ -969,7 +969,7 @@ internal static class RollingPin
     }
 
     // Mode pieces get no placement ghost.
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     [HarmonyPatch(typeof(Player), "SetupPlacementGhost")]
     private static class PreventModeGhost
     {
@@ -997,7 +997,7 @@ internal static class RollingPin
 
     // Claim every selected input, so the vanilla click cannot place through
     // a hit or fall through to a separate attack branch.
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     [HarmonyPatch(typeof(Player), "UpdatePlacement")]
     private static class UseModeInput
     {
@@ -1041,7 +1041,7 @@ internal static class RollingPin
         }
     }
 
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     [HarmonyPatch(typeof(Player), "TryPlacePiece")]
     private static class PreventModePlacement
     {
@@ -1069,7 +1069,7 @@ internal static class RollingPin
         }
     }
 
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     [HarmonyPatch(typeof(Player), "PlacePiece")]
     private static class PreventWorldMode
     {
