@@ -514,13 +514,13 @@ internal static class RollingPin
         }
         try
         {
-            bool changed, changedCustom;
+            bool saved, rejected;
             // Any exception here, including one from ChangeOverride, is caught below. The click is
             // logged as failed and, except for mode 4, answered with the rejected effect.
-            var verb = BelbevanBakeRules.ChangeOverride(
-                prefab, mode, out changed, out changedCustom);
-            Jotunn.Logger.LogInfo("[PrefabBaker] " + verb);
-            if (changed)
+            var message = BelbevanBakeRules.ChangeOverride(
+                prefab, mode, out saved, out rejected);
+            Jotunn.Logger.LogInfo("[PrefabBaker] " + message);
+            if (saved)
             {
                 if (mode != 4)
                 {
@@ -530,9 +530,9 @@ internal static class RollingPin
                 // Refresh immediately if the cursor remains on the same target.
                 nextHighlightRefresh = 0f;
             }
-            else if (changedCustom)
+            else if (rejected)
             {
-                // Rejected feedback plays only when changed is false and changedCustom is true.
+                // Rejected feedback plays only when saved is false and rejected is true.
                 // When both are false, nothing plays beyond the log line.
                 PlayRejectedFeedback(feedbackPosition);
             }
@@ -660,9 +660,9 @@ internal static class RollingPin
     /// </summary>
     private static GameObject WorldObject(Collider collider)
     {
-        var zone = collider.GetComponentInParent<ZNetView>();
-        if (zone != null)
-            return zone.gameObject;
+        var view = collider.GetComponentInParent<ZNetView>();
+        if (view != null)
+            return view.gameObject;
         var piece = collider.GetComponentInParent<Piece>();
         if (piece != null)
             return piece.gameObject;
@@ -878,26 +878,26 @@ internal static class RollingPin
         // the mesh.
         effectPosition = raycast.point + raycast.normal * 0.08f;
         var hit = raycast.collider.transform;
-        GameObject zoneObject = null;
-        var zone = hit.GetComponentInParent<ZNetView>();
-        if (zone != null) zoneObject = zone.gameObject;
+        GameObject owner = null;
+        var view = hit.GetComponentInParent<ZNetView>();
+        if (view != null) owner = view.gameObject;
         else
         {
             var piece = hit.GetComponentInParent<Piece>();
-            if (piece != null) zoneObject = piece.gameObject;
+            if (piece != null) owner = piece.gameObject;
             else
             {
                 var tree = hit.GetComponentInParent<TreeBase>();
-                if (tree != null) zoneObject = tree.gameObject;
+                if (tree != null) owner = tree.gameObject;
                 else
                 {
                     var log = hit.GetComponentInParent<TreeLog>();
-                    if (log != null) zoneObject = log.gameObject;
+                    if (log != null) owner = log.gameObject;
                 }
             }
         }
         var result =
-            zoneObject != null ? RegisteredName(zoneObject) : null;
+            owner != null ? RegisteredName(owner) : null;
         if (result != null)
             effectPosition = raycast.point + raycast.normal * 0.08f;
         return result;
