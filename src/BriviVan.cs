@@ -119,11 +119,11 @@ namespace BriviVan
             bool inside = false; int lineNo = 0, failed = 0, seen = 0;
 
             bool section = false; int total = 0;
-            foreach (string a in File.ReadLines(source))
+            foreach (string rawLine in File.ReadLines(source))
             {
-                string t = a.Trim();
-                if (t == "#Pieces") section = true;
-                else if (section && t.Length > 0 && !t.StartsWith("#")) total++;
+                string line = rawLine.Trim();
+                if (line == "#Pieces") section = true;
+                else if (section && line.Length > 0 && !line.StartsWith("#")) total++;
             }
             int nextProgress = 5;
             BakeProgress(name + ": 0%");
@@ -140,20 +140,20 @@ namespace BriviVan
                 }
                 string[] f = line.Split(';');
                 if (f.Length < 10 || !TryTransform(f, out Matrix4x4 worldMatrix)) { failed++; continue; }
-                string raw = f[0].Trim(); string pickable = BelbevanBakeRules.Resolve(raw); var mode = BelbevanBakeRules.ModeFor(raw, pickable);
+                string original = f[0].Trim(); string registered = BelbevanBakeRules.Resolve(original); var mode = BelbevanBakeRules.ModeFor(original, registered);
                 if (mode == BelbevanBakeRules.Mode.Skip) continue;
                 if (mode != BelbevanBakeRules.Mode.Static)
                 {
-                    if (PrefabManager.Instance.GetPrefab(pickable) == null) { warnings.Add("MISSING SPECIAL PREFAB: " + pickable); failed++; continue; }
-                    dynamicEntries.Add(new DynamicEntry { Name = pickable, Transform = worldMatrix, Mode = mode }); if (seen % 20 == 0) yield return null; continue;
+                    if (PrefabManager.Instance.GetPrefab(registered) == null) { warnings.Add("MISSING SPECIAL PREFAB: " + registered); failed++; continue; }
+                    dynamicEntries.Add(new DynamicEntry { Name = registered, Transform = worldMatrix, Mode = mode }); if (seen % 20 == 0) yield return null; continue;
                 }
-                if (!prefabIds.TryGetValue(pickable, out int prefabIndex))
+                if (!prefabIds.TryGetValue(registered, out int prefabIndex))
                 {
-                    GameObject sourcePrefab = PrefabManager.Instance.GetPrefab(pickable);
-                    if (sourcePrefab == null) { warnings.Add("MISSING PREFAB: " + pickable); failed++; continue; }
+                    GameObject sourcePrefab = PrefabManager.Instance.GetPrefab(registered);
+                    if (sourcePrefab == null) { warnings.Add("MISSING PREFAB: " + registered); failed++; continue; }
                     prefabIndex = prefabs.Count;
-                    PrefabData prefabData = new PrefabData { Name = pickable }; prefabs.Add(prefabData);
-                    prefabIds.Add(pickable, prefabIndex);
+                    PrefabData prefabData = new PrefabData { Name = registered }; prefabs.Add(prefabData);
+                    prefabIds.Add(registered, prefabIndex);
                     MeshFilter[] meshFilters = sourcePrefab.GetComponentsInChildren<MeshFilter>(true);
                     Matrix4x4 prefabToRoot = sourcePrefab.transform.worldToLocalMatrix;
                     for (int i = 0; i < meshFilters.Length; i++)
@@ -162,21 +162,21 @@ namespace BriviVan
                         if (mf.sharedMesh == null || mr == null || !mr.enabled || !ActiveBelowRoot(mf.transform, sourcePrefab.transform)) continue;
                         try
                         {
-                            BelbevanMeshExtractor.RawMesh rawMesh = BelbevanMeshExtractor.ReadRawMesh(mf.sharedMesh, pickable, warnings);
+                            BelbevanMeshExtractor.RawMesh rawMesh = BelbevanMeshExtractor.ReadRawMesh(mf.sharedMesh, registered, warnings);
                             if (rawMesh == null) continue;
                             var mats = mr.sharedMaterials;
                             for (int n = 0; n < rawMesh.Triangles.Count && n < mats.Length; n++)
                             {
                                 if (mats[n] == null || rawMesh.Triangles[n].Length == 0) continue;
-                                Part p = new Part { Prefab = pickable, FilterIndex = i, MaterialIndex = n, Local = prefabToRoot * mf.transform.localToWorldMatrix,
+                                Part p = new Part { Prefab = registered, FilterIndex = i, MaterialIndex = n, Local = prefabToRoot * mf.transform.localToWorldMatrix,
                                     V = rawMesh.Vertices, UV = rawMesh.UVs, N = rawMesh.Normals, Tan = rawMesh.Tangents, T = rawMesh.Triangles[n] };
                                 prefabData.PartIndexes.Add(parts.Count);
                                 parts.Add(p);
                             }
                         }
-                        catch (Exception e) { warnings.Add(pickable + "/" + mf.name + ": " + e.Message); }
+                        catch (Exception e) { warnings.Add(registered + "/" + mf.name + ": " + e.Message); }
                     }
-                    if (prefabData.PartIndexes.Count == 0) warnings.Add("ZERO GEOMETRY: " + pickable);
+                    if (prefabData.PartIndexes.Count == 0) warnings.Add("ZERO GEOMETRY: " + registered);
                 }
                 pieces.Add(new Piece { PrefabIndex = prefabIndex, World = worldMatrix });
                 if (seen % 20 == 0) yield return null;
@@ -207,10 +207,10 @@ namespace BriviVan
             if (File.Exists(file)) File.Delete(file);
             File.Move(tmp, file);
 
-            string bpName = "BakedPrefab_" + name, bp = "BakedBluePrint_" + name;
-            string wrapper = Path.Combine(BepInEx.Paths.ConfigPath, "PlanBuild", bp + ".blueprint");
-            string[] content = { "#Name:"+bp, "#Creator:PrefabBaker", "#Description:Single-prefab wrapper generated from "+name,
-                "#Category:Belbevan", "#Center:", "#Coordinates:0,0,0", "#Rotation:0,0,0", "#SnapPoints", "#Pieces", bpName+";;0;0;0;0;0;0;1;;1;1;1;"};
+            string prefabName = "BakedPrefab_" + name, wrapperName = "BakedBluePrint_" + name;
+            string wrapper = Path.Combine(BepInEx.Paths.ConfigPath, "PlanBuild", wrapperName + ".blueprint");
+            string[] content = { "#Name:"+wrapperName, "#Creator:PrefabBaker", "#Description:Single-prefab wrapper generated from "+name,
+                "#Category:Belbevan", "#Center:", "#Coordinates:0,0,0", "#Rotation:0,0,0", "#SnapPoints", "#Pieces", prefabName+";;0;0;0;0;0;0;1;;1;1;1;"};
             try
             {
                 if (string.Equals(Path.GetFullPath(source), Path.GetFullPath(wrapper), StringComparison.OrdinalIgnoreCase))
@@ -377,7 +377,7 @@ namespace BriviVan
                 int maxX = Mathf.FloorToInt(Mathf.Max(a.x, Mathf.Max(b.x, c.x)) / Grid);
                 int minZ = Mathf.FloorToInt(Mathf.Min(a.z, Mathf.Min(b.z, c.z)) / Grid);
                 int maxZ = Mathf.FloorToInt(Mathf.Max(a.z, Mathf.Max(b.z, c.z)) / Grid);
-                long boundedCells = (long)(maxX - minX + 1) * (long)(maxZ - minZ + 1);
+                long boundedCells = (long)(maxX - minX + 1) * (maxZ - minZ + 1);
                 if (boundedCells > MaxStampCellsPerTriangle)
                 {
                     OversizedCount++;
@@ -465,11 +465,11 @@ namespace BriviVan
                 int signature = r.ReadInt32();
                 if (signature != Magic) throw new InvalidDataException("Unsupported FLEX file signature: " + signature.ToString("X8") + ". Rebake with PrefabBaker 1.0.0.");
                 name = r.ReadString();
-                int pc = CheckedCount(r.ReadInt32(), 200000);
-                for (int i = 0; i < pc; i++) { PrefabData p = new PrefabData { Name = r.ReadString() };
+                int prefabCount = CheckedCount(r.ReadInt32(), 200000);
+                for (int i = 0; i < prefabCount; i++) { PrefabData p = new PrefabData { Name = r.ReadString() };
                     int n = CheckedCount(r.ReadInt32(), 100000); for (int a = 0; a < n; a++) p.PartIndexes.Add(r.ReadInt32()); prefabs.Add(p); }
-                int count = CheckedCount(r.ReadInt32(), 100000);
-                for (int i = 0; i < count; i++) { Part p = new Part { Prefab = r.ReadString(), FilterIndex = r.ReadInt32(), MaterialIndex = r.ReadInt32(), Local = ReadMatrix(r) };
+                int partCount = CheckedCount(r.ReadInt32(), 100000);
+                for (int i = 0; i < partCount; i++) { Part p = new Part { Prefab = r.ReadString(), FilterIndex = r.ReadInt32(), MaterialIndex = r.ReadInt32(), Local = ReadMatrix(r) };
                     int n = CheckedCount(r.ReadInt32(), 10000000); p.V = new Vector3[n]; for (int a = 0; a < n; a++) p.V[a] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
                     n = CheckedCount(r.ReadInt32(), 10000000); p.UV = new Vector2[n]; for (int a = 0; a < n; a++) p.UV[a] = new Vector2(r.ReadSingle(), r.ReadSingle());
                     n = CheckedCount(r.ReadInt32(), 10000000); p.N = new Vector3[n]; for (int a = 0; a < n; a++) p.N[a] = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle());
@@ -477,8 +477,8 @@ namespace BriviVan
                     n = CheckedCount(r.ReadInt32(), 30000000); p.T = new int[n]; for (int a = 0; a < n; a++) p.T[a] = r.ReadInt32();
                     if (p.N == null || p.N.Length != p.V.Length) p.N = BuildFallbackNormals(p);
                     parts.Add(p); }
-                int count2 = CheckedCount(r.ReadInt32(), 1000000); for (int i = 0; i < count2; i++) pieces.Add(new Piece { PrefabIndex = r.ReadInt32(), World = ReadMatrix(r) });
-                int count3 = CheckedCount(r.ReadInt32(), 1000000); for (int i = 0; i < count3; i++) dynamicEntries.Add(new DynamicEntry { Name = r.ReadString(), Mode = (BelbevanBakeRules.Mode)r.ReadByte(), Transform = ReadMatrix(r) });
+                int pieceCount = CheckedCount(r.ReadInt32(), 1000000); for (int i = 0; i < pieceCount; i++) pieces.Add(new Piece { PrefabIndex = r.ReadInt32(), World = ReadMatrix(r) });
+                int entryCount = CheckedCount(r.ReadInt32(), 1000000); for (int i = 0; i < entryCount; i++) dynamicEntries.Add(new DynamicEntry { Name = r.ReadString(), Mode = (BelbevanBakeRules.Mode)r.ReadByte(), Transform = ReadMatrix(r) });
             }
 
             string prefabName = "BakedPrefab_" + name;
@@ -508,8 +508,8 @@ namespace BriviVan
                 if (piece.PrefabIndex < 0 || piece.PrefabIndex >= prefabs.Count) { skipped++; continue; }
                 PrefabData prefabData = prefabs[piece.PrefabIndex];
                 Vector3 instanceCenter = piece.World.MultiplyPoint3x4(Vector3.zero);
-                int ci = Mathf.FloorToInt(instanceCenter.x / CellSize), cy = Mathf.FloorToInt(instanceCenter.y / CellSize), cz = Mathf.FloorToInt(instanceCenter.z / CellSize);
-                occupied.Add(ci + "," + cy + "," + cz);
+                int cx = Mathf.FloorToInt(instanceCenter.x / CellSize), cy = Mathf.FloorToInt(instanceCenter.y / CellSize), cz = Mathf.FloorToInt(instanceCenter.z / CellSize);
+                occupied.Add(cx + "," + cy + "," + cz);
                 foreach (int index in prefabData.PartIndexes)
                 {
                     if (index < 0 || index >= parts.Count) { skipped++; continue; }
@@ -556,13 +556,13 @@ namespace BriviVan
                     if (cover != null) cellsScanned++;
                     if (judgeTriangles)
                     {
-                        if (normal.Count > 0) AppendSelectedTriangles(root, buffers, finalMat, materialKey, ci, cy, cz, part, worldMatrix,
+                        if (normal.Count > 0) AppendSelectedTriangles(root, buffers, finalMat, materialKey, cx, cy, cz, part, worldMatrix,
                             normal, ref visualChunks, ref lowestY, distinctMaterials);
-                        if (covered.Count > 0) AppendSelectedTriangles(root, buffers, noSnowMat, materialKey, ci, cy, cz, part, worldMatrix,
+                        if (covered.Count > 0) AppendSelectedTriangles(root, buffers, noSnowMat, materialKey, cx, cy, cz, part, worldMatrix,
                             covered, ref visualChunks, ref lowestY, distinctMaterials);
                     }
                     else
-                        AppendEntirePart(root, buffers, materialCoveredForDiagnostics ? noSnowMat : finalMat, materialKey, ci, cy, cz, part, worldMatrix, ref visualChunks, ref lowestY, distinctMaterials, ref skipped);
+                        AppendEntirePart(root, buffers, materialCoveredForDiagnostics ? noSnowMat : finalMat, materialKey, cx, cy, cz, part, worldMatrix, ref visualChunks, ref lowestY, distinctMaterials, ref skipped);
                     instances++;
                 }
             }
@@ -628,14 +628,14 @@ namespace BriviVan
             Logger.LogInfo("[PrefabBaker] Loaded " + prefabName + ": " + pieces.Count + " pieces, " + visualChunks + " chunks, " + dynamicEntries.Count + " special objects, " + skipped + " skipped; snow=" + (cover != null ? "on" : "off") + " (" + timer.ElapsedMilliseconds + " ms load).");
         }
 
-        private static BriviVan.Buffer MaterialBuffer(Dictionary<string, Buffer> buffers, Material mat,
+        private static Buffer MaterialBuffer(Dictionary<string, Buffer> buffers, Material mat,
             string matKey, int cx, int cy, int cz)
         {
             string materialRef = BelbevanBakeRules.GroupBySharedMaterial ? "material#" + mat.GetInstanceID().ToString(CI) : matKey + "#" + mat.GetInstanceID().ToString(CI);
             string key = cx + "," + cy + "," + cz + "|" + materialRef;
-            if (!buffers.TryGetValue(key, out BriviVan.Buffer b))
+            if (!buffers.TryGetValue(key, out Buffer b))
             {
-                b = new BriviVan.Buffer { MaterialRef = materialRef, Material = mat };
+                b = new Buffer { MaterialRef = materialRef, Material = mat };
                 buffers.Add(key, b);
             }
             return b;
@@ -671,11 +671,11 @@ namespace BriviVan
             bool reverse = m.determinant < 0f;
             foreach (int tri in triangles)
             {
-                int src = part.T[tri], b2 = part.T[tri + 1], c = part.T[tri + 2];
+                int a = part.T[tri], c = part.T[tri + 1], d = part.T[tri + 2];
                 if (b.V.Count + 3 > MaxVerts) { Flush(root, b, ref outputMeshes, ref lowestVertexY); remap.Clear(); }
-                int i1 = MapVertex(b, remap, part, m, normalMatrix, src);
-                int i2 = MapVertex(b, remap, part, m, normalMatrix, b2);
-                int i3 = MapVertex(b, remap, part, m, normalMatrix, c);
+                int i1 = MapVertex(b, remap, part, m, normalMatrix, a);
+                int i2 = MapVertex(b, remap, part, m, normalMatrix, c);
+                int i3 = MapVertex(b, remap, part, m, normalMatrix, d);
                 b.T.Add(i1); b.T.Add(reverse ? i3 : i2); b.T.Add(reverse ? i2 : i3);
             }
         }
