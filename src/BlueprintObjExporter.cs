@@ -108,7 +108,7 @@ namespace BriviVan
                     try
                     {
                         var fields = line.Split(';');
-                        if (fields.Length < PiecesPerFrame) continue;
+                        if (fields.Length < 10) continue;
                         string prefabName = fields[0].Trim();
                         if (prefabName.Length == 0) continue;
                         if (!TryParsePiece(fields, out Vector3 position, out Quaternion rotation, out Vector3 scale))
