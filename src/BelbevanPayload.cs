@@ -382,13 +382,13 @@ namespace BriviVan
 
                 if (networkedPrefab)
                 {
-                    ZNetView child = null;
+                    ZNetView spawnedView = null;
                     for (int wait = 0; wait < 30; wait++)
                     {
                         try
                         {
-                            if (obj != null) child = obj.GetComponent<ZNetView>();
-                            if (child != null && child.IsValid() && child.GetZDO() != null) break;
+                            if (obj != null) spawnedView = obj.GetComponent<ZNetView>();
+                            if (spawnedView != null && spawnedView.IsValid() && spawnedView.GetZDO() != null) break;
                         }
                         catch (Exception ex)
                         {
@@ -398,7 +398,7 @@ namespace BriviVan
                         yield return null;
                     }
 
-                    if (obj == null || child == null || !child.IsValid() || child.GetZDO() == null)
+                    if (obj == null || spawnedView == null || !spawnedView.IsValid() || spawnedView.GetZDO() == null)
                     {
                         failed++;
                         if (obj != null) UnityEngine.Object.Destroy(obj);
@@ -406,18 +406,18 @@ namespace BriviVan
                         continue;
                     }
 
-                    child.GetZDO().Set(OriginalZdoKey, true);
+                    spawnedView.GetZDO().Set(OriginalZdoKey, true);
                     if (vegetation[i] && BelbevanBakeRules.ShouldLockVegetation(names[i], vegetation[i]))
                     {
-                        child.GetZDO().Set(SceneryZdoKey, true);
+                        spawnedView.GetZDO().Set(SceneryZdoKey, true);
                         if (VerboseDiagnostics) Jotunn.Logger.LogWarning("[PrefabBaker scenery ZDO] marked " + names[i] + " index=" + i);
                     }
-                    if (BelbevanBakeRules.IsProtectedDecoration(names[i])) child.GetZDO().Set(DecorationZdoKey, true);
-                    if (BelbevanBakeRules.DisableAllSnow) child.GetZDO().Set(VisualSnowZdoKey, true);
-                    if (IsDungeonCloth(names[i])) child.GetZDO().Set(VisualClothZdoKey, true);
+                    if (BelbevanBakeRules.IsProtectedDecoration(names[i])) spawnedView.GetZDO().Set(DecorationZdoKey, true);
+                    if (BelbevanBakeRules.DisableAllSnow) spawnedView.GetZDO().Set(VisualSnowZdoKey, true);
+                    if (IsDungeonCloth(names[i])) spawnedView.GetZDO().Set(VisualClothZdoKey, true);
                     if (rootZdo != null) rootZdo.Set(key, true);
                     networked++;
-                    child = null;
+                    spawnedView = null;
                 }
 
                 if ((i % 25) == 0) yield return null;
