@@ -639,7 +639,7 @@ internal static class BelbevanBakeRules
         // being absent is the expected outcome.
         if (always.SetEquals(oldAlways) && never.SetEquals(oldNever))
         {
-            rejected = !(mode == 4);
+            rejected = mode != 4;
             return "Rolling Pin: no override changes for " + prefab + ".";
         }
 
